@@ -24,16 +24,17 @@ public static class Host
         Console.WriteLine("Plugin started");
 
         BodyCatalog.Init();
-        var language = new Language();
-        language.LoadStrings();
         var model = MercModel();
         var skinController = model.GetComponent<ModelSkinController>();
-        Console.WriteLine("Body catalog available, language strings loaded; MercBody's skins:");
+        Console.WriteLine($"Body catalog available; TwinkiwMat's shader: {skinController.skins.Last().rendererInfos[0].defaultMaterial.shader.name}");
+
+        var language = new Language();
+        language.LoadStrings();
+        Console.WriteLine("Language strings loaded; MercBody's skins:");
         foreach (var skin in skinController.skins)
         {
             Console.WriteLine($"  {skin.name}: \"{language.GetLocalizedStringByToken(skin.nameToken)}\"");
         }
-        Console.WriteLine($"TwinkiwMat's shader: {skinController.skins.Last().rendererInfos[0].defaultMaterial.shader.name}");
 
         foreach (var skinIndex in new[] { 1, 1, 0 })
         {

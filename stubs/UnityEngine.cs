@@ -115,10 +115,6 @@ namespace UnityEngine
 
         public Transform parent { get; private set; }
 
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             this.parent?.children.Remove(this);

@@ -10,10 +10,7 @@ namespace RuneFoxMods.DynamicSkins
     #region Modification
     public class Modification
     {
-        public readonly string prefabPath;
         public readonly string parentName;
-        public readonly string bodyName;
-        public readonly string skinNameToken;
         public readonly int boneIndex;
         public readonly bool affectsBaseModel;
         public readonly GameObject prefab;
@@ -21,10 +18,7 @@ namespace RuneFoxMods.DynamicSkins
 
         public Modification(string prefabPath, string parentName, string bodyName, string skinNameToken, int boneIndex, bool affectsBaseModel, AssetBundle assetBundle)
         {
-            this.prefabPath = prefabPath;
             this.parentName = parentName;
-            this.bodyName = bodyName;
-            this.skinNameToken = skinNameToken;
             this.boneIndex = boneIndex;
             this.affectsBaseModel = affectsBaseModel;
             prefab = assetBundle.LoadAsset<GameObject>(prefabPath);
@@ -54,7 +48,6 @@ namespace RuneFoxMods.DynamicSkins
         public readonly Vector3 m_EndOffset;
         public readonly Vector3 m_Gravity;
         public readonly Vector3 m_Force;
-        public readonly List<DynamicBoneColliderData> m_Colliders;
         public readonly List<string> m_Exclusions;
         public readonly DynamicBone.FreezeAxis m_FreezeAxis;
 
@@ -78,7 +71,6 @@ namespace RuneFoxMods.DynamicSkins
             m_EndOffset = endOffset;
             m_Gravity = gravity;
             m_Force = force;
-            m_Colliders = colliders;
             m_Exclusions = exclusions;
             m_FreezeAxis = freezeAxis;
         }
