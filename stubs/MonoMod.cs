@@ -39,9 +39,7 @@ namespace MonoMod.RuntimeDetour.HookGen
         {
             if (!hooks.ContainsKey(method))
             {
-                var returnsVoid = method is MethodInfo info && info.ReturnType == typeof(void);
-                harmony.Patch(method, prefix: new HarmonyMethod(typeof(HookEndpointManager).GetMethod(
-                    returnsVoid ? nameof(Prefix) : nameof(PrefixWithResult), BindingFlags.NonPublic | BindingFlags.Static)));
+                harmony.Patch(method, prefix: new HarmonyMethod(typeof(HookEndpointManager).GetMethod(nameof(Prefix), BindingFlags.NonPublic | BindingFlags.Static)));
             }
             hooks[method] = hookDelegate;
         }
@@ -55,25 +53,18 @@ namespace MonoMod.RuntimeDetour.HookGen
             }
         }
 
-        private static bool Prefix(MethodBase __originalMethod, object __instance, object[] __args) =>
-            Run(__originalMethod, __instance, __args, out _);
-
-        private static bool PrefixWithResult(MethodBase __originalMethod, object __instance, object[] __args, ref object __result) =>
-            Run(__originalMethod, __instance, __args, out __result);
-
-        // Runs the hook in the method's stead, but for the one call that orig makes.
-        private static bool Run(MethodBase method, object instance, object[] args, out object result)
+        // Runs the hook in the method's stead (the hooked methods return nothing), but for the one call that orig makes.
+        private static bool Prefix(MethodBase __originalMethod, object __instance, object[] __args)
         {
-            result = null;
             if (callingOrig)
             {
                 callingOrig = false;
                 return true;
             }
-            var hook = hooks[method];
-            var orig = NewOrig(hook.Method.GetParameters()[0].ParameterType, method);
-            var arguments = new object[] { orig }.Concat(method.IsStatic ? args : args.Prepend(instance)).ToArray();
-            result = hook.Method.Invoke(hook.Target, BindingFlags.DoNotWrapExceptions, null, arguments, null);
+            var hook = hooks[__originalMethod];
+            var orig = NewOrig(hook.Method.GetParameters()[0].ParameterType, __originalMethod);
+            var arguments = new object[] { orig }.Concat(__originalMethod.IsStatic ? __args : __args.Prepend(__instance)).ToArray();
+            hook.Method.Invoke(hook.Target, BindingFlags.DoNotWrapExceptions, null, arguments, null);
             return false;
         }
 
@@ -83,17 +74,16 @@ namespace MonoMod.RuntimeDetour.HookGen
             var parameters = origType.GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType)).ToArray();
             var call = Expression.Call(typeof(HookEndpointManager).GetMethod(nameof(CallOrig), BindingFlags.NonPublic | BindingFlags.Static),
                 Expression.Constant(method), Expression.NewArrayInit(typeof(object), parameters.Select(p => Expression.Convert(p, typeof(object)))));
-            var returnType = origType.GetMethod("Invoke").ReturnType;
-            return Expression.Lambda(origType, returnType == typeof(void) ? call : Expression.Convert(call, returnType), parameters).Compile();
+            return Expression.Lambda(origType, call, parameters).Compile();
         }
 
-        private static object CallOrig(MethodBase method, object[] arguments)
+        private static void CallOrig(MethodBase method, object[] arguments)
         {
             callingOrig = true;
             try
             {
                 var instance = method.IsStatic ? null : arguments[0];
-                return method.Invoke(instance, BindingFlags.DoNotWrapExceptions, null, arguments.Skip(method.IsStatic ? 0 : 1).ToArray(), null);
+                method.Invoke(instance, BindingFlags.DoNotWrapExceptions, null, arguments.Skip(method.IsStatic ? 0 : 1).ToArray(), null);
             }
             finally
             {
