@@ -162,12 +162,7 @@ namespace RuneFoxMods.DynamicSkins
                 if (modification.affectsBaseModel)
                 {
                     var bones = part.instance.GetComponentsInChildren<Transform>(true).Where(t => !t.name.EndsWith("_end")).ToArray();
-                    foreach (var renderer in BaseRenderers(modelObject))
-                    {
-                        var boneList = renderer.bones.ToList();
-                        boneList.InsertRange(part.boneIndex, bones);
-                        renderer.bones = boneList.ToArray();
-                    }
+                    EditBoneLists(modelObject, boneList => boneList.InsertRange(part.boneIndex, bones));
                     part.boneCount = bones.Length;
                 }
 
@@ -184,19 +179,21 @@ namespace RuneFoxMods.DynamicSkins
             wornParts.Remove(modelObject);
             for (int i = parts.Count - 1; i >= 0; i--)
             {
-                foreach (var renderer in BaseRenderers(modelObject))
-                {
-                    var boneList = renderer.bones.ToList();
-                    boneList.RemoveRange(parts[i].boneIndex, parts[i].boneCount);
-                    renderer.bones = boneList.ToArray();
-                }
-                UnityEngine.Object.Destroy(parts[i].instance);
+                var part = parts[i];
+                EditBoneLists(modelObject, boneList => boneList.RemoveRange(part.boneIndex, part.boneCount));
+                UnityEngine.Object.Destroy(part.instance);
             }
         }
 
-        private static IEnumerable<SkinnedMeshRenderer> BaseRenderers(GameObject modelObject)
+        // The bone list of every SkinnedMeshRenderer directly under the model.
+        private static void EditBoneLists(GameObject modelObject, Action<List<Transform>> edit)
         {
-            return modelObject.GetComponentsInChildren<SkinnedMeshRenderer>(true).Where(r => r.transform.parent == modelObject.transform);
+            foreach (var renderer in modelObject.GetComponentsInChildren<SkinnedMeshRenderer>(true).Where(r => r.transform.parent == modelObject.transform))
+            {
+                var boneList = renderer.bones.ToList();
+                edit(boneList);
+                renderer.bones = boneList.ToArray();
+            }
         }
 
         private static void AddDynamicBone(GameObject part, DynamicBoneData data)
