@@ -24,7 +24,7 @@ namespace Braixen_Mercenary
         private static DynamicSkinExtension _DynamicSkinExtension = new DynamicSkinExtension();
         public class DynamicSkinExtension
         {
-            #region Modificationused
+            #region Modifications
        		private Modification TwinkieSkinDefTail001Modification;
     		private Modification TwinkieSkinDefBoobaLModification;
     		private Modification TwinkieSkinDefBoobaRModification;
@@ -42,7 +42,7 @@ namespace Braixen_Mercenary
     		private Modification TwinkieSkinDefHairFrontTwoModification;
     		private Modification TwinkieSkinDefNeckTuftLModification;
     		private Modification TwinkieSkinDefNeckTuftRModification;
-            #endregion Modificationused
+            #endregion Modifications
 
             #region BeforeStart
             internal void BeforeStart()
@@ -409,7 +409,7 @@ namespace Braixen_Mercenary
         private static DynamicSkinManager _DynamicSkinManager = new DynamicSkinManager();
         #endregion DynamicSkinManager
 
-        #region Awake and initialization
+        #region Start and initialization
         private void Start()
         {
 
@@ -455,7 +455,7 @@ namespace Braixen_Mercenary
             AfterBodyCatalogDelegate += _DynamicSkinExtension.AfterBodyCatalogInit;
             AfterBodyCatalogDelegate?.Invoke();
         }
-        #endregion Awake and initialization
+        #endregion Start and initialization
 
         #region Shaders
         private static void ReplaceShaders()
