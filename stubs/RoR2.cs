@@ -201,7 +201,7 @@ namespace RoR2
                 rendererInfos = rendererInfos.ToArray(),
                 meshReplacements = meshReplacements.ToArray()
             };
-            model.AddComponent<ModelSkinController>().skins = new[] { UnityEngine.Object.Awake(defaultSkin) };
+            model.AddComponent<ModelSkinController>().skins = new[] { UnityEngine.Object.CallAwake(defaultSkin) };
             return body;
         }
     }

@@ -31,14 +31,14 @@ namespace UnityEngine
                 gameObject.transform.SetParent(null, false);
                 foreach (var component in gameObject.GetComponentsInChildren<Component>(true))
                 {
-                    ((Object)component).destroyed = ((Object)component.gameObject).destroyed = true;
+                    component.destroyed = component.gameObject.destroyed = true;
                 }
             }
             obj.destroyed = true;
         }
 
         // Unity calls a new object's Awake, private or public, where it has one.
-        internal static T Awake<T>(T obj)
+        internal static T CallAwake<T>(T obj)
         {
             typeof(T).GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(obj, null);
             return obj;
@@ -63,7 +63,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
             components.OfType<T>().Concat(transform.children.SelectMany(child => child.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
 
-        public T AddComponent<T>() where T : Component, new() => Awake(Attach(new T()));
+        public T AddComponent<T>() where T : Component, new() => CallAwake(Attach(new T()));
 
         private T Attach<T>(T component) where T : Component
         {
@@ -173,7 +173,7 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => Awake(new T());
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => CallAwake(new T());
     }
 
     // Reads the placeholder bundle: a first line starting with '#', then an asset a line, its path in the bundle,
